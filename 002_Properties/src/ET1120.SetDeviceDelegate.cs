@@ -1,0 +1,8 @@
+using System;
+using System.IO.Ports;
+
+namespace ET1120 {
+    partial class Main {
+        private delegate void SetDeviceDelegate(SerialPort port, byte a, int n, String model, String rev);
+    }
+}
