@@ -525,7 +525,7 @@ namespace ET1120 {
 					throw new Exception("Unknown device model");
 
 				m_connectionWindow.ShowManualConnect();
-				m_connectionWindow.Visible = false;
+				m_connectionWindow.Close();
 				m_port = port;
 				m_master = ModbusSerialMaster.CreateRtu(port);
 				m_addr = addr;

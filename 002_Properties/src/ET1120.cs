@@ -343,7 +343,7 @@ namespace ET1120
             }
 
             m_connectionWindow.ShowManualConnect();
-            m_connectionWindow.Visible = false;
+            m_connectionWindow.Close();
 
             m_port = port;
             m_master = ModbusSerialMaster.CreateRtu(port);

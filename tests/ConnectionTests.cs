@@ -1,0 +1,78 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using NUnit.Framework;
+
+namespace Tests
+{
+    [TestFixture]
+    public class ConnectionTests
+    {
+        [Test]
+        public void TheScanFindsTheDeviceAndTheGridHasAColumnPerModuleAndARowPerRegister()
+        {
+            using (App app = new App(new Device(modules: 2))) {
+                app.Connected();
+                Assert.AreEqual("Connected to 1@38400", app.Text(app.Main, "connectionSL"));
+                Assert.AreEqual(new[] { "Master", "Slave1", "Slave2" }, app.Ui(() => app.Grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText).ToArray()));
+                Assert.AreEqual(File.ReadAllLines("ET1120.json").Count(l => l.Contains("RegType")), app.Ui(() => app.Grid.Rows.Count));
+            }
+        }
+
+        [Test]
+        public void ManualConnectShowsTheErrorOfAWrongAddressThenConnects()
+        {
+            using (App app = new App(new Device(address: 200))) {
+                Form dialog = app.Dialog;
+                app.Click(dialog, "manualLL_LinkClicked");
+                app.Ui(() => ((ComboBox)App.Field(dialog, "portlistCB")).SelectedItem = "/dev/ttyUSB0");
+                app.Ui(() => ((NumericUpDown)App.Field(dialog, "addrNUD")).Value = 201);
+                app.Click(dialog, "connectB_Click");
+                Assert.IsNotEmpty(app.Text(dialog, "manualConnectStatusL"));
+                Assert.IsTrue(app.Ui(() => dialog.Visible));
+
+                app.Click(dialog, "switchToAutomaticLB_LinkClicked");
+                Assert.AreEqual("Scanning", app.Text(dialog, "statusL"));
+                app.Click(dialog, "Connection_KeyDown", new KeyEventArgs(Keys.Escape));
+                Assert.IsFalse(app.Ui(() => dialog.Visible));
+                app.Click(app.Main, "connectB_Click", modal: true);
+                App.Until(() => app.Ui(() => dialog.Visible), "the dialog again");
+
+                app.Click(dialog, "manualLL_LinkClicked");
+                app.Ui(() => ((ComboBox)App.Field(dialog, "portlistCB")).SelectedItem = "/dev/ttyUSB0");
+                app.Ui(() => ((NumericUpDown)App.Field(dialog, "addrNUD")).Value = 200);
+                app.Click(dialog, "connectB_Click");
+                app.Connected();
+                Assert.AreEqual("Connected to 200@9600", app.Text(app.Main, "connectionSL"));
+            }
+        }
+
+        [Test]
+        public void EachColumnShowsItsModulesValuesAndFollowsTheDevice()
+        {
+            using (App app = new App(new Device(modules: 1))) {
+                app.Connected();
+                app.Device.Set('i', 0, 65531);
+                app.Device.Set('h', 4096 + 3, 1234);
+                app.Device.Set('h', 4096 + 29, 3);
+                app.Device.Set('d', 4096, 1);
+                App.Until(() => app.Cell(6, 0) == "-0.5" && app.Cell(3, 1) == "1234" && app.Cell(5, 1) == "9600" && app.Cell(9, 1) == "On", "the new values");
+                Assert.AreEqual("38400", app.Cell(5, 0));
+                Assert.AreEqual(Color.Red, app.Ui(() => app.Grid.Rows[9].Cells[0].Style.BackColor));
+                Assert.AreEqual(Color.Green, app.Ui(() => app.Grid.Rows[9].Cells[1].Style.BackColor));
+            }
+        }
+
+        [Test]
+        public void AnET1121HasItsModulesEvery1000Registers()
+        {
+            using (App app = new App(new Device("ET1121", modules: 2))) {
+                app.Connected();
+                app.Device.Set('h', 2003, 77);
+                App.Until(() => app.Cell(3, 2) == "77", "the second module's value");
+                Assert.AreEqual("0", app.Cell(3, 1));
+            }
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using ET1120;
+using NUnit.Framework;
+
+namespace Tests
+{
+    /// <summary>The device stand-in of stubs/device, started with the options a test needs.</summary>
+    sealed class Device : IDisposable
+    {
+        static readonly string Root = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../.."));
+        const string Link = "/dev/ttyUSB0", Pipe = "/tmp/et1120-device.pipe";
+        Process m_process;
+
+        public Device(string model = "ET1120", int address = 1, int modules = 1)
+        {
+            string args = Path.Combine(Root, "stubs/device/device.py") + " --model " + model + " --address " + address + " --modules " + modules;
+            m_process = Process.Start(new ProcessStartInfo("/usr/bin/python3", args) { UseShellExecute = false });
+            App.Until(() => File.Exists(Link) && File.Exists(Pipe), "the stand-in's port");
+            Thread.Sleep(500);
+        }
+
+        /// <summary>Sets a register of the stand-in, as the world changes a device's inputs.</summary>
+        public void Set(char kind, int register, int value)
+        {
+            using (StreamWriter pipe = new StreamWriter(new FileStream(Pipe, FileMode.Open, FileAccess.Write)))
+                pipe.Write(kind + " " + register + " " + value + "\n");
+        }
+
+        public void Dispose()
+        {
+            if (m_process == null)
+                return;
+            Process.Start("kill", "-TERM " + m_process.Id).WaitForExit();
+            m_process.WaitForExit();
+            m_process = null;
+            App.Until(() => !File.Exists(Link), "the stand-in's port to go");
+        }
+    }
+
+    /// <summary>The program, started on its own thread the way Program starts it.</summary>
+    sealed class App : IDisposable
+    {
+        public Main Main;
+        public readonly Device Device;
+        Thread m_thread;
+
+        public App(Device device = null)
+        {
+            Device = device;
+            try {
+                Start();
+            } catch {
+                if (device != null)
+                    device.Dispose();
+                throw;
+            }
+        }
+
+        void Start()
+        {
+            Directory.SetCurrentDirectory(TestContext.CurrentContext.TestDirectory);
+            Main old = Main.Instance;
+            MethodInfo entry = typeof(Main).Assembly.GetType("ET1120.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+            m_thread = new Thread(() => entry.Invoke(null, null));
+            m_thread.SetApartmentState(ApartmentState.STA);
+            m_thread.IsBackground = true;
+            m_thread.Start();
+            Until(() => Main.Instance != old && Main.Instance.IsHandleCreated, "the main window");
+            Main = Main.Instance;
+            Until(() => Ui(() => Dialog != null), "the Connection dialog");
+        }
+
+        public Form Dialog
+        {
+            get { return (Form)Field(Main, "m_connectionWindow"); }
+        }
+
+        public T Ui<T>(Func<T> f)
+        {
+            return (T)Main.Invoke(f);
+        }
+
+        public void Ui(Action a)
+        {
+            Main.Invoke(a);
+        }
+
+        /// <summary>Calls a form's event handler on the UI thread, as its control does; a modal one is left running.</summary>
+        public void Click(object form, string handler, EventArgs e = null, bool modal = false)
+        {
+            MethodInfo m = form.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic);
+            Action call = () => m.Invoke(form, new object[] { null, e });
+            if (modal)
+                Main.BeginInvoke(call);
+            else
+                Ui(call);
+        }
+
+        public static object Field(object o, string name)
+        {
+            return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        public string Text(object form, string control)
+        {
+            return Ui(() => { object c = Field(form, control); return (string)c.GetType().GetProperty("Text").GetValue(c); });
+        }
+
+        public void Connected()
+        {
+            Until(() => Text(Main, "connectionSL").StartsWith("Connected to") && !Ui(() => Dialog.Visible), "the connection", 60);
+        }
+
+        public DataGridView Grid
+        {
+            get { return (DataGridView)Field(Main, "mainDGW"); }
+        }
+
+        /// <summary>The text the grid shows for a cell.</summary>
+        public string Cell(int row, int column)
+        {
+            return Ui(() => Convert.ToString(Grid.Rows[row].Cells[column].FormattedValue));
+        }
+
+        public static void Until(Func<bool> condition, string what, int seconds = 20)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition()) {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    Assert.Fail("Timed out waiting for " + what);
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            // As a user would: the device unplugged, so that nothing polls it, then the Connection dialog, then the main window.
+            if (Device != null) {
+                bool connected = Text(Main, "connectionSL").StartsWith("Connected");
+                Device.Dispose();
+                if (connected)
+                    Until(() => Text(Main, "connectionSL") == "Disconnected", "the program to see the device gone");
+            }
+            foreach (Form f in Ui(() => Application.OpenForms.Cast<Form>().Where(f => f != Main).ToArray())) {
+                Ui(f.Close);
+                Thread.Sleep(200);
+            }
+            Main.BeginInvoke((Action)Main.Close);
+            Assert.IsTrue(m_thread.Join(10000), "the program to end");
+        }
+    }
+}
