@@ -36,6 +36,7 @@ namespace Tests
                 Assert.AreEqual("Scanning", app.Text(dialog, "statusL"));
                 app.Click(dialog, "Connection_KeyDown", new KeyEventArgs(Keys.Escape));
                 Assert.IsFalse(app.Ui(() => dialog.Visible));
+                System.Threading.Thread.Sleep(500); // the dialog's modal loop ends, as before a user's next click
                 app.Click(app.Main, "connectB_Click", modal: true);
                 App.Until(() => app.Ui(() => dialog.Visible), "the dialog again");
 
@@ -53,11 +54,11 @@ namespace Tests
         {
             using (App app = new App(new Device(modules: 1))) {
                 app.Connected();
-                app.Device.Set('i', 0, 65531);
-                app.Device.Set('h', 4096 + 3, 1234);
+                app.Device.Set('i', 0, 215);
+                app.Device.Set('h', 4096 + 2, 65531);
                 app.Device.Set('h', 4096 + 29, 3);
                 app.Device.Set('d', 4096, 1);
-                App.Until(() => app.Cell(6, 0) == "-0.5" && app.Cell(3, 1) == "1234" && app.Cell(5, 1) == "9600" && app.Cell(9, 1) == "On", "the new values");
+                App.Until(() => app.Cell(6, 0) == "21.5" && app.Cell(2, 1) == "-5" && app.Cell(5, 1) == "9600" && app.Cell(9, 1) == "On", "the new values");
                 Assert.AreEqual("38400", app.Cell(5, 0));
                 Assert.AreEqual(Color.Red, app.Ui(() => app.Grid.Rows[9].Cells[0].Style.BackColor));
                 Assert.AreEqual(Color.Green, app.Ui(() => app.Grid.Rows[9].Cells[1].Style.BackColor));
