@@ -48,15 +48,17 @@ namespace Modbus.Device
             set { m_port.WriteTimeout = value; }
         }
 
-        /// <summary>Sends one request and returns the reply's data (after function code, before CRC).</summary>
+        /// <summary>One request at a time: the poll and the user's writes share a master.</summary>
         internal byte[] Request(byte slave, byte function, byte[] data, int replyDataLength)
         {
-            for (int attempt = 0; ; attempt++) {
-                try {
-                    return Exchange(slave, function, data, replyDataLength);
-                } catch (Exception ex) when (ex is TimeoutException || ex is IOException) {
-                    if (attempt >= Retries)
-                        throw;
+            lock (this) {
+                for (int attempt = 0; ; attempt++) {
+                    try {
+                        return Exchange(slave, function, data, replyDataLength);
+                    } catch (Exception ex) when (ex is TimeoutException || ex is IOException) {
+                        if (attempt >= Retries)
+                            throw;
+                    }
                 }
             }
         }

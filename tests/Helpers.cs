@@ -47,7 +47,7 @@ namespace Tests
     sealed class App : IDisposable
     {
         public Main Main;
-        public readonly Device Device;
+        public Device Device;
         Thread m_thread;
 
         public App(Device device = null)
@@ -81,14 +81,20 @@ namespace Tests
             get { return (Form)Field(Main, "m_connectionWindow"); }
         }
 
+        /// <summary>Runs f on the UI thread; a UI thread blocked for 20 seconds fails the test.</summary>
         public T Ui<T>(Func<T> f)
         {
-            return (T)Main.Invoke(f);
+            if (!Main.InvokeRequired)
+                return f();
+            IAsyncResult call = Main.BeginInvoke(f);
+            if (!call.AsyncWaitHandle.WaitOne(20000))
+                Assert.Fail("The UI thread is blocked");
+            return (T)Main.EndInvoke(call);
         }
 
         public void Ui(Action a)
         {
-            Main.Invoke(a);
+            Ui(() => { a(); return 0; });
         }
 
         /// <summary>Calls a form's event handler on the UI thread, as its control does; a modal one is left running.</summary>
@@ -128,6 +134,35 @@ namespace Tests
             return Ui(() => Convert.ToString(Grid.Rows[row].Cells[column].FormattedValue));
         }
 
+        /// <summary>Types a value into a cell, or chooses a combobox's item by its text, and ends the edit, as a user does.</summary>
+        public void Edit(int row, int column, string value)
+        {
+            Ui(() => {
+                Grid.CurrentCell = Grid.Rows[row].Cells[column];
+                Grid.BeginEdit(true);
+                ComboBox combo = Grid.EditingControl as ComboBox;
+                if (combo != null)
+                    combo.SelectedIndex = combo.FindStringExact(value);
+                else
+                    Grid.EditingControl.Text = value;
+                Grid.EndEdit();
+            });
+        }
+
+        /// <summary>Answers the dialog that a job opened (a message box, a file dialog) with its button, after a file name if given.</summary>
+        public void Answer(string button, string fileName = null)
+        {
+            Func<Form, Button> find = f => f.Controls.OfType<Button>().FirstOrDefault(b => b.Visible && b.Text.Replace("&", "") == button);
+            Until(() => Ui(() => Application.OpenForms.Cast<Form>().Any(f => f.Visible && find(f) != null)), "a dialog with " + button);
+            Button answer = Ui(() => {
+                Form dialog = Application.OpenForms.Cast<Form>().Last(f => f.Visible && find(f) != null);
+                if (fileName != null)
+                    dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = fileName;
+                return find(dialog);
+            });
+            Main.BeginInvoke((Action)answer.PerformClick);
+        }
+
         public static void Until(Func<bool> condition, string what, int seconds = 20)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -152,7 +187,16 @@ namespace Tests
                 Thread.Sleep(200);
             }
             Main.BeginInvoke((Action)Main.Close);
-            Assert.IsTrue(m_thread.Join(10000), "the program to end");
+            Until(() => {
+                try {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                        if (f != Main && f.IsHandleCreated && f.Visible)
+                            f.BeginInvoke((Action)f.Close); // a message box that closing raises
+                } catch (InvalidOperationException) {
+                    // the UI thread changed the list of forms meanwhile
+                }
+                return m_thread.Join(300);
+            }, "the program to end");
         }
     }
 }

@@ -146,8 +146,10 @@ namespace ET1120 {
 
 					// Confirm necessary?
 					if (ht.ContainsKey("Confirm") && (Boolean)ht["Confirm"]) {
-						if (MessageBox.Show(Config.GetString("LConfirmText", "You will be disconnected from the device with this change. Are you sure ?"),Config.GetString("LConfirmCaption", "Are you sure"), MessageBoxButtons.YesNo) != DialogResult.Yes)
+						if (MessageBox.Show(Config.GetString("LConfirmText", "You will be disconnected from the device with this change. Are you sure ?"),Config.GetString("LConfirmCaption", "Are you sure"), MessageBoxButtons.YesNo) != DialogResult.Yes) {
+							m_pushed = null;
 							return;
+						}
 
 						// Events may misbehave, need to disable them.
 						mainDGW.CellEndEdit -= new DataGridViewCellEventHandler(mainDGW_CellEndEdit);
@@ -578,6 +580,7 @@ namespace ET1120 {
 
 		protected void GenerateUI(int slaves, string model) {
 			// Cleanup
+			mainDGW.CurrentCell = null;
 			mainDGW.Columns.Clear();
 			mainDGW.Rows.Clear();
 			m_cache.Clear();

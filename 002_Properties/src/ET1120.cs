@@ -104,6 +104,7 @@ namespace ET1120
                         {
                             if (MessageBox.Show(Config.GetString("LConfirmText", "You will be disconnected from the device with this change. Are you sure ?"), Config.GetString("LConfirmCaption", "Are you sure"), MessageBoxButtons.YesNo) != DialogResult.Yes)
                             {
+                                m_pushed = null;
                                 return;
                             }
 
@@ -414,6 +415,7 @@ namespace ET1120
 
         protected void GenerateUI(int slaves, String model)
         {
+            mainDGW.CurrentCell = null;
             mainDGW.Columns.Clear();
             mainDGW.Rows.Clear();
             m_cache.Clear();
