@@ -20,15 +20,22 @@ namespace Tests
             }
         }
 
+        static void ConnectByHand(App app, int address)
+        {
+            Form dialog = app.Dialog;
+            app.Click(dialog, "manualLL_LinkClicked");
+            App.Until(() => app.Text(dialog, "warningL") == "Scanning aborted", "the scan to stop");
+            app.Ui(() => ((ComboBox)App.Field(dialog, "portlistCB")).SelectedItem = "/dev/ttyUSB0");
+            app.Ui(() => ((NumericUpDown)App.Field(dialog, "addrNUD")).Value = address);
+            app.Click(dialog, "connectB_Click");
+        }
+
         [Test]
         public void ManualConnectShowsTheErrorOfAWrongAddressThenConnects()
         {
             using (App app = new App(new Device(address: 200))) {
                 Form dialog = app.Dialog;
-                app.Click(dialog, "manualLL_LinkClicked");
-                app.Ui(() => ((ComboBox)App.Field(dialog, "portlistCB")).SelectedItem = "/dev/ttyUSB0");
-                app.Ui(() => ((NumericUpDown)App.Field(dialog, "addrNUD")).Value = 201);
-                app.Click(dialog, "connectB_Click");
+                ConnectByHand(app, 201);
                 Assert.IsNotEmpty(app.Text(dialog, "manualConnectStatusL"));
                 Assert.IsTrue(app.Ui(() => dialog.Visible));
 
@@ -40,10 +47,7 @@ namespace Tests
                 app.Click(app.Main, "connectB_Click", modal: true);
                 App.Until(() => app.Ui(() => dialog.Visible), "the dialog again");
 
-                app.Click(dialog, "manualLL_LinkClicked");
-                app.Ui(() => ((ComboBox)App.Field(dialog, "portlistCB")).SelectedItem = "/dev/ttyUSB0");
-                app.Ui(() => ((NumericUpDown)App.Field(dialog, "addrNUD")).Value = 200);
-                app.Click(dialog, "connectB_Click");
+                ConnectByHand(app, 200);
                 app.Connected();
                 Assert.AreEqual("Connected to 200@9600", app.Text(app.Main, "connectionSL"));
             }
