@@ -40,6 +40,18 @@ namespace Procurios.Public
             i++;
         }
 
+        /// <summary>Steps over a comma and says true, or over the closing character and says false.</summary>
+        private static bool NextItem(string s, ref int i, char close)
+        {
+            SkipSpace(s, ref i);
+            if (i < s.Length && s[i] == ',') {
+                i++;
+                return true;
+            }
+            Expect(s, ref i, close);
+            return false;
+        }
+
         private static object Parse(string s, ref int i)
         {
             SkipSpace(s, ref i);
@@ -51,27 +63,25 @@ namespace Procurios.Public
                 i++;
                 SkipSpace(s, ref i);
                 if (i < s.Length && s[i] == '}') { i++; return table; }
-                do {
+                while (true) {
                     SkipSpace(s, ref i);
                     string key = ParseString(s, ref i);
                     Expect(s, ref i, ':');
                     table[key] = Parse(s, ref i);
-                    SkipSpace(s, ref i);
-                } while (i < s.Length && s[i] == ',' && ++i > 0);
-                Expect(s, ref i, '}');
-                return table;
+                    if (!NextItem(s, ref i, '}'))
+                        return table;
+                }
             }
             if (c == '[') {
                 ArrayList list = new ArrayList();
                 i++;
                 SkipSpace(s, ref i);
                 if (i < s.Length && s[i] == ']') { i++; return list; }
-                do {
+                while (true) {
                     list.Add(Parse(s, ref i));
-                    SkipSpace(s, ref i);
-                } while (i < s.Length && s[i] == ',' && ++i > 0);
-                Expect(s, ref i, ']');
-                return list;
+                    if (!NextItem(s, ref i, ']'))
+                        return list;
+                }
             }
             if (c == '"')
                 return ParseString(s, ref i);

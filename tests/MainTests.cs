@@ -43,20 +43,25 @@ namespace Tests
             }
         }
 
+        static Hashtable Export(App app, string file)
+        {
+            File.Delete(file);
+            app.Click(app.Main, "exportB_Click", modal: true);
+            app.Answer("Save", file);
+            App.Until(() => File.Exists(file), "the exported file");
+            return (Hashtable)JSON.JsonDecode(File.ReadAllText(file));
+        }
+
         [Test]
         public void ExportWritesTheValuesReadUnderModuleTypeAndOffset()
         {
             string file = Path.Combine(Path.GetTempPath(), "export-test.et1");
-            File.Delete(file);
             using (App app = new App(new Device(modules: 1))) {
                 app.Connected();
                 app.Device.Set('h', 4096 + 3, 77);
                 app.Device.Set('d', 0, 1);
                 App.Until(() => app.Cell(3, 1) == "77" && app.Cell(9, 0) == "On", "the values");
-                app.Click(app.Main, "exportB_Click", modal: true);
-                app.Answer("Save", file);
-                App.Until(() => File.Exists(file), "the file");
-                Hashtable values = (Hashtable)JSON.JsonDecode(File.ReadAllText(file));
+                Hashtable values = Export(app, file);
                 Assert.AreEqual(new object[] { 77.0, 1.0, true }, new[] { values["1_h_3"], values["0_h_28"], values["0_d_0"] });
             }
         }
@@ -65,13 +70,9 @@ namespace Tests
         public void ImportWritesEachModuleKeepingTheConnectionsAddressAndBaud()
         {
             string file = Path.Combine(Path.GetTempPath(), "import-test.et1");
-            File.Delete(file);
             using (App app = new App(new Device(modules: 1))) {
                 app.Connected();
-                app.Click(app.Main, "exportB_Click", modal: true);
-                app.Answer("Save", file);
-                App.Until(() => File.Exists(file), "the exported file");
-                Hashtable values = (Hashtable)JSON.JsonDecode(File.ReadAllText(file));
+                Hashtable values = Export(app, file);
                 values["1_h_3"] = 42;
                 values["0_c_0"] = true;
                 values["0_h_28"] = 99;
