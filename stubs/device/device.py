@@ -13,7 +13,6 @@ import asyncio
 import os
 import signal
 import subprocess
-import sys
 import threading
 import time
 
@@ -44,16 +43,23 @@ for k in range(args.modules + 1):
 def follow_pipe():
     if not os.path.exists(args.pipe):
         os.mkfifo(args.pipe)
-    while True:
-        with open(args.pipe) as pipe:
-            for line in pipe:
-                kind, register, value = line.split()
-                blocks[kind].setValues(int(register), [int(value)])
+    # opened for writing too, so that it never reaches an end where a next writer's line would be lost
+    with open(os.open(args.pipe, os.O_RDWR)) as pipe:
+        for line in pipe:
+            kind, register, value = line.split()
+            blocks[kind].setValues(int(register), [int(value)])
+
+
+def stop(*_):
+    # pymodbus can swallow a SystemExit raised in its event loop, so the stand-in ends here at once
+    socat.terminate()
+    socat.wait()
+    os._exit(0)
 
 
 server_end = args.pty
-signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
 socat = subprocess.Popen(["socat", "pty,raw,echo=0,link=" + args.link, "pty,raw,echo=0,link=" + server_end])
+signal.signal(signal.SIGTERM, stop)
 try:
     while not (os.path.exists(args.link) and os.path.exists(server_end)):
         time.sleep(0.05)
