@@ -895,7 +895,8 @@ namespace ET1120 {
 										if (m_mappings.ContainsKey(m_registers[registers] + "_" + r))
 										{
 											int number = m_mappings[m_registers[registers] + "_" + r];
-											mainDGW.InvalidateCell(mainDGW.Rows[number].Cells[i]);
+											int column = i;
+											mainDGW.BeginInvoke((MethodInvoker)(() => mainDGW.InvalidateCell(mainDGW.Rows[number].Cells[column])));
 										}
 									}
 								}

@@ -781,7 +781,8 @@ namespace ET1120
                                         if (m_mappings.ContainsKey(m_registers[curRegNum] + "_" + i))
                                         {
                                             int num = m_mappings[m_registers[curRegNum] + "_" + i];
-                                            mainDGW.InvalidateCell(mainDGW.Rows[num].Cells[slave]);
+                                            int column = slave;
+                                            mainDGW.BeginInvoke((MethodInvoker)(() => mainDGW.InvalidateCell(mainDGW.Rows[num].Cells[column])));
                                         }
                                     }
                                 }
