@@ -121,6 +121,9 @@ namespace Tests
         public void Connected()
         {
             Until(() => Text(Main, "connectionSL").StartsWith("Connected to") && !Ui(() => Dialog.Visible), "the connection", 60);
+            // Row 4 is the module's address, never 0: once the last column shows it, every module has been read,
+            // and the poll changes m_cache no more, which an export enumerates.
+            Until(() => Cell(4, Ui(() => Grid.ColumnCount) - 1) != "0", "the first poll of every module");
         }
 
         public DataGridView Grid

@@ -48,7 +48,7 @@ namespace Tests
             File.Delete(file);
             app.Click(app.Main, "exportB_Click", modal: true);
             app.Answer("Save", file);
-            App.Until(() => File.Exists(file), "the exported file");
+            App.Until(() => File.Exists(file) && File.ReadAllText(file).TrimEnd().EndsWith("}"), "the whole exported file");
             return (Hashtable)JSON.JsonDecode(File.ReadAllText(file));
         }
 
