@@ -54,6 +54,23 @@ namespace Tests
         }
 
         [Test]
+        public void ADeviceOfAnotherModelIsRefusedByHandAndByTheScanWhichLetItsPortGo()
+        {
+            using (new Replaced("config.json", "{\"ScanOrder\": [38400]}"))
+            using (App app = new App(new Device("ET1130"))) {
+                Form dialog = app.Dialog;
+                ConnectByHand(app, 1);
+                Assert.AreEqual("Unknown device model", app.Text(dialog, "manualConnectStatusL"));
+                Assert.AreEqual(0, app.Device.Opened());
+
+                app.Click(dialog, "switchToAutomaticLB_LinkClicked");
+                Assert.AreEqual(1, app.Device.Opened());
+                App.Until(() => app.Device.Opened() == 0, "the scan to end and let the port go", 60);
+                Assert.AreEqual("Disconnected", app.Text(app.Main, "connectionSL"));
+            }
+        }
+
+        [Test]
         public void EachColumnShowsItsModulesValuesAndFollowsTheDevice()
         {
             using (App app = new App(new Device(modules: 1))) {

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ET1120;
@@ -32,14 +34,56 @@ namespace Tests
                 pipe.Write(kind + " " + register + " " + value + "\n");
         }
 
+        /// <summary>Sends the stand-in a signal: STOP freezes it as a device that answers no more.</summary>
+        public void Signal(string name)
+        {
+            Process.Start("kill", "-" + name + " " + m_process.Id).WaitForExit();
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        static string Target(string link)
+        {
+            byte[] buffer = new byte[256];
+            int length = readlink(link, buffer, buffer.Length);
+            return length < 0 ? null : Encoding.ASCII.GetString(buffer, 0, length);
+        }
+
+        /// <summary>How many files this process (the program and its tests) holds open on the stand-in's port.</summary>
+        public int Opened()
+        {
+            string port = Target(Link);
+            return Directory.GetFiles("/proc/self/fd").Count(fd => Target(fd) == port);
+        }
+
         public void Dispose()
         {
             if (m_process == null)
                 return;
-            Process.Start("kill", "-TERM " + m_process.Id).WaitForExit();
+            Signal("CONT");
+            Signal("TERM");
             m_process.WaitForExit();
             m_process = null;
             App.Until(() => !File.Exists(Link), "the stand-in's port to go");
+        }
+    }
+
+    /// <summary>A file of the program's folder (config.json, a register file) with a test's own text, until disposed.</summary>
+    sealed class Replaced : IDisposable
+    {
+        readonly string m_path, m_text;
+
+        public Replaced(string file, string text)
+        {
+            m_path = Path.Combine(TestContext.CurrentContext.TestDirectory, file);
+            m_text = File.ReadAllText(m_path);
+            File.WriteAllText(m_path, text);
+        }
+
+        public void Dispose()
+        {
+            File.WriteAllText(m_path, m_text);
         }
     }
 
@@ -74,6 +118,11 @@ namespace Tests
             Until(() => Main.Instance != old && Main.Instance.IsHandleCreated, "the main window");
             Main = Main.Instance;
             Until(() => Ui(() => Dialog != null), "the Connection dialog");
+        }
+
+        public bool Ended
+        {
+            get { return !m_thread.IsAlive; }
         }
 
         public Form Dialog
@@ -180,11 +229,13 @@ namespace Tests
         {
             // As a user would: the device unplugged, so that nothing polls it, then the Connection dialog, then the main window.
             if (Device != null) {
-                bool connected = Text(Main, "connectionSL").StartsWith("Connected");
+                bool connected = !Ended && Text(Main, "connectionSL").StartsWith("Connected");
                 Device.Dispose();
                 if (connected)
                     Until(() => Text(Main, "connectionSL") == "Disconnected", "the program to see the device gone");
             }
+            if (Ended)
+                return;
             foreach (Form f in Ui(() => Application.OpenForms.Cast<Form>().Where(f => f != Main).ToArray())) {
                 Ui(f.Close);
                 Thread.Sleep(200);

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -36,10 +37,32 @@ namespace Tests
                 Assert.AreEqual("Value above maximum", app.Text(app.Main, "statusSL"));
                 app.Edit(2, 0, "-101");
                 Assert.AreEqual("Value below minimum", app.Text(app.Main, "statusSL"));
+                app.Edit(1, 0, "6600");
+                Assert.AreNotEqual("OK", app.Text(app.Main, "statusSL"));
                 app.Main.BeginInvoke((MethodInvoker)(() => app.Edit(4, 0, "5")));
                 app.Answer("No");
                 Thread.Sleep(1000);
-                Assert.AreEqual(new[] { "0", "1" }, new[] { app.Cell(2, 0), app.Cell(4, 0) });
+                Assert.AreEqual(new[] { "0", "0", "1" }, new[] { app.Cell(2, 0), app.Cell(1, 0), app.Cell(4, 0) });
+            }
+        }
+
+        [Test]
+        public void EditingFollowsEachRowsSignAndLimitsAndABadRowMovesNoOther()
+        {
+            // Setpoint made a signed float from -10 to 10, Delay left without a maximum, and Correction's row
+            // once more before Temperature's: the same register twice, a row that the grid leaves out.
+            List<string> lines = File.ReadAllLines(Path.Combine(TestContext.CurrentContext.TestDirectory, "ET1120.json")).ToList();
+            lines[2] = lines[2].Replace("\"Signed\": false", "\"Signed\": true").Replace("\"Min\": 0, \"Max\": 100", "\"Min\": -10, \"Max\": 10");
+            lines[4] = lines[4].Replace(", \"Max\": 3600", "");
+            lines.Insert(7, lines[3]);
+            using (new Replaced("ET1120.json", string.Join("\n", lines)))
+            using (App app = new App(new Device())) {
+                app.Connected();
+                app.Device.Set('i', 0, 215);
+                app.Edit(1, 0, "-5.5");
+                app.Edit(3, 0, "40000");
+                Thread.Sleep(1000); // polls that would bring back what the device holds
+                Assert.AreEqual(new[] { "-5.5", "40000", "21.5" }, new[] { app.Cell(1, 0), app.Cell(3, 0), app.Cell(6, 0) });
             }
         }
 
@@ -107,6 +130,17 @@ namespace Tests
                 App.Until(() => app.Ui(() => Application.OpenForms.OfType<ET1120.About>().Any(f => f.Visible)), "the About box");
                 app.Answer("OK");
                 App.Until(() => !app.Ui(() => Application.OpenForms.OfType<ET1120.About>().Any(f => f.Visible)), "the About box to close");
+            }
+        }
+
+        [Test]
+        public void ClosingWhileTheDeviceIsSilentEndsTheProgram()
+        {
+            using (App app = new App(new Device())) {
+                app.Connected();
+                app.Device.Signal("STOP");
+                app.Main.BeginInvoke((MethodInvoker)app.Main.Close);
+                App.Until(() => app.Ended, "the program to end");
             }
         }
 

@@ -321,7 +321,7 @@ namespace ET1120
         private int m_last = 0;
         private int m_tick = 0;
         private int m_progress = 0;
-        private bool m_stop = false;
+        private volatile bool m_stop = false;
 
         public Connection(Main m)
         {
@@ -329,7 +329,7 @@ namespace ET1120
 
             m_main = m;
 
-            scanningPB.Minimum = 1;
+            scanningPB.Minimum = 0;
             scanningPB.Value = 1;
             scanningPB.Step = 1;
 
@@ -494,7 +494,7 @@ namespace ET1120
         }
 
         protected void UpdateProgressBar() {
-            m_progress++;
+            Interlocked.Increment(ref m_progress);
         }
 
         private delegate void UpdateStatusHandler(string str);
@@ -564,11 +564,13 @@ namespace ET1120
                     catch (Exception) {
                     }
                 }
+                sPort.Close();
             }
             catch (ThreadAbortException) {
             }
             catch (Exception ex) {
                 log.Error("Connection dialog error: " + ex.Message);
+                sPort.Close();
                 SetWarning(ex.Message);
             }
         }
@@ -624,6 +626,7 @@ namespace ET1120
                     Main.Instance.SetDevice(port, (byte)addrNUD.Value, serial[0], ident, "");
                     return;
                 }
+                throw new Exception("Unknown device model");
             }
             catch (System.Exception ex) {
                 log.Error("Manual connect error, closing port: " + ex.Message);

@@ -61,7 +61,7 @@ namespace ET1120 {
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 		private Connection			m_connectionWindow = null;
 		private static About 		m_about = null;
-		private bool				m_stop = false;
+		private volatile bool		m_stop = false;
 		private bool				m_viewEnabled = false;
 		private Color       m_colH;
 		private Color       m_rowH;
@@ -191,15 +191,15 @@ namespace ET1120 {
 						} else if (input.Equals("float")) {
 							float prec = ht.GetFloat("Precision", 10f);
 							if (ht.ContainsKey("Signed") && (Boolean)ht["Signed"]) {
-								min = (int)ht.GetFloat("Min", Int16.MinValue / prec);
-								max = (int)ht.GetFloat("Max", Int16.MaxValue / prec);
+								min = (int)Math.Round(ht.GetFloat("Min", Int16.MinValue / prec) * prec);
+								max = (int)Math.Round(ht.GetFloat("Max", Int16.MaxValue / prec) * prec);
 								float f = float.Parse(o.ToString());
-								newValue = (UInt16)Math.Round(f * prec);
+								newValue = (UInt16)Convert.ToInt16(Math.Round(f * prec));
 							} else {
-								min = (UInt16)(ht.GetFloat("Min", 0) * 10);
-								max = (UInt16)(ht.GetFloat("Max", 6553) * 10);
+								min = (int)Math.Round(ht.GetFloat("Min", 0) * prec);
+								max = (int)Math.Round(ht.GetFloat("Max", 6553) * prec);
 								float f = float.Parse(o.ToString());
-								newValue = (UInt16)Math.Round(f * prec);
+								newValue = Convert.ToUInt16(Math.Round(f * prec));
 							}
 						} else {
 							log.Error("Unknown input type");
@@ -238,7 +238,8 @@ namespace ET1120 {
 					}
 
 					string key2 = e.ColumnIndex + "_" + key + "_" + offset;
-					m_cache[key2] = newValue;
+					lock (m_cache)
+						m_cache[key2] = newValue;
 
 					StatusInfo("OK");
 				} catch (Exception ex) {
@@ -494,7 +495,8 @@ namespace ET1120 {
 			// Disconnect!
 			m_stop = true;
 			if (m_thread != null)
-				m_thread.Join();
+				while (!m_thread.Join(10))
+					Application.DoEvents(); // the poll thread may be waiting in an Invoke
 		}
 
 		public static Main Instance {
@@ -542,6 +544,7 @@ namespace ET1120 {
 					mainDGW.Rows[0].ReadOnly = true;
 				} catch (Exception) {
 					log.Error("Could not generate UI, possible corrupt ET1120.json file.");
+					StatusWarn("Could not generate UI, possible corrupt ET1120.json file.");
 					return;
 				}
 				mainDGW.CellEndEdit += new DataGridViewCellEventHandler(mainDGW_CellEndEdit);
@@ -603,10 +606,11 @@ namespace ET1120 {
 			else
 				throw new Exception("Unknown device model");
 
-			m_et1120config = (Hashtable)JSON.JsonDecode(sr.ReadToEnd());
+			using (sr)
+				m_et1120config = (Hashtable)JSON.JsonDecode(sr.ReadToEnd());
 
 			ArrayList list = (ArrayList)m_et1120config["Registers"];
-			IEnumerator it = list.GetEnumerator();
+			IEnumerator it = new ArrayList(list).GetEnumerator();
 			int lno = 0;
 			List<UInt16> lh = new List<UInt16>();
 			List<UInt16> li = new List<UInt16>();
@@ -667,6 +671,11 @@ namespace ET1120 {
 
 				} catch (Exception e) {
 					log.Error("Error at line " + (lno + 1) + ": " + e.Message);
+					// A register that the grid has no row for leaves the list too: rows and registers keep one index
+					if (mainDGW.Rows.Count == lno || mainDGW.Rows[lno].IsNewRow) {
+						list.RemoveAt(lno);
+						continue;
+					}
 				}
 
 				++lno;
@@ -779,7 +788,7 @@ namespace ET1120 {
 				UInt16 v = UInt16.Parse(value.ToString());
 				if (input.Equals("float")) {
 					float prec = (float)(ht.GetFloat("Precision", 10f));
-					float val = (float)v / prec;
+					float val = (ht.ContainsKey("Signed") && (Boolean)ht["Signed"] ? (Int32)(Int16)v : (Int32)v) / prec;
 					e.Value = val;
 				} else {
 					if (ht.ContainsKey("Signed") && (Boolean)ht["Signed"])
@@ -875,7 +884,8 @@ namespace ET1120 {
 									if (old != value)
 									{
 										change = true;
-										m_cache[key] = value;
+										lock (m_cache)
+											m_cache[key] = value;
 									}
 								} else {
 									bool old = Convert.ToBoolean(m_cache[key]);
@@ -883,7 +893,8 @@ namespace ET1120 {
 									if (old != value)
 									{
 										change = true;
-										m_cache[key] = value;
+										lock (m_cache)
+											m_cache[key] = value;
 									}
 								}
 								if (change)
@@ -938,7 +949,7 @@ namespace ET1120 {
 				connectionSL.Text = Config.GetString("LDisconnected", "Disconnected");
 
 				m_connectionWindow.ShowScanning();
-				if (!m_connectionWindow.Visible) {
+				if (!m_stop && !m_connectionWindow.Visible) {
 					m_connectionWindow.ShowDialog(this);	
 				}
 			}
@@ -1038,6 +1049,7 @@ namespace ET1120 {
 
 						// Catch out of reach devices
 						if (id > m_nmod - 1) {
+							m_master.Transport.WriteTimeout = oldWriteTimeout;
 							continue;
 						}
 
@@ -1064,7 +1076,9 @@ namespace ET1120 {
 
 			if (sfd.ShowDialog() == DialogResult.OK) {
 				using (StreamWriter sw = new StreamWriter(sfd.FileName)) {
-					string str = JSON.JsonEncode(m_cache);
+					string str;
+					lock (m_cache)
+						str = JSON.JsonEncode(m_cache);
 					sw.Write(str);
 				}
 			} 

@@ -27,14 +27,14 @@ namespace ET1120
         private String[] m_portsOld;
         private int m_tick;
         private int m_progress;
-        private bool m_stop;
+        private volatile bool m_stop;
 
         public Connection(Main m)
         {
             InitializeComponent();
             m_main = m;
 
-            scanningPB.Minimum = 1;
+            scanningPB.Minimum = 0;
             scanningPB.Value = 1;
             scanningPB.Step = 1;
 
@@ -228,7 +228,7 @@ namespace ET1120
 
         protected void UpdateProgressBar()
         {
-            ++m_progress;
+            Interlocked.Increment(ref m_progress);
         }
 
         private delegate void UpdateStatusHandler(String str);
@@ -322,6 +322,7 @@ namespace ET1120
                     {
                     }
                 }
+                port.Close();
             }
             catch (ThreadAbortException)
             {
@@ -329,6 +330,7 @@ namespace ET1120
             catch (Exception e)
             {
                 log.Error("Connection dialog error: " + e.Message);
+                port.Close();
                 SetWarning(e.Message);
             }
         }
@@ -389,6 +391,10 @@ namespace ET1120
                     ushort[] b = master.ReadInputRegisters((byte)addrNUD.Value, 4, 1);
                     m_stop = true;
                     Main.Instance.SetDevice(port, (byte)addrNUD.Value, b[0], model, "");
+                }
+                else
+                {
+                    throw new Exception("Unknown device model");
                 }
             }
             catch (Exception ex)

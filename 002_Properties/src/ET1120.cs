@@ -162,15 +162,15 @@ namespace ET1120
 
                                 if (reg.ContainsKey("Signed") && (bool)reg["Signed"] == true)
                                 {
-                                    min = (int)reg.GetFloat("Min", (Int16.MinValue / precision));
-                                    max = (int)reg.GetFloat("Max", (Int16.MaxValue / precision));
-                                    newValue = (ushort)Math.Round(Single.Parse(newValueObject.ToString())*precision);
+                                    min = (int)Math.Round(reg.GetFloat("Min", (Int16.MinValue / precision)) * precision);
+                                    max = (int)Math.Round(reg.GetFloat("Max", (Int16.MaxValue / precision)) * precision);
+                                    newValue = (ushort)Convert.ToInt16(Math.Round(Single.Parse(newValueObject.ToString())*precision));
                                 }
                                 else
                                 {
-                                    min = (UInt16)(reg.GetFloat("Min", (UInt16.MinValue)) * 10);
-                                    max = (UInt16)(reg.GetFloat("Max", 6553f) * 10);
-                                    newValue = (ushort)Math.Round(Single.Parse(newValueObject.ToString())*precision);
+                                    min = (int)Math.Round(reg.GetFloat("Min", (UInt16.MinValue)) * precision);
+                                    max = (int)Math.Round(reg.GetFloat("Max", 6553f) * precision);
+                                    newValue = Convert.ToUInt16(Math.Round(Single.Parse(newValueObject.ToString())*precision));
                                 }
                             }
                             else
@@ -179,7 +179,7 @@ namespace ET1120
                                 throw new Exception("Unknown input");
                             }
 
-                            int newVal = (short)newValue;
+                            int newVal = (reg.ContainsKey("Signed") && (bool)reg["Signed"] == true) ? (int)(short)newValue : newValue;
 
                             if (newVal < min)
                             {
@@ -230,7 +230,10 @@ namespace ET1120
 
                         String cacheReg = e.ColumnIndex+"_"+regHashType+"_"+offset;
 
-                        m_cache[cacheReg] = newValue;
+                        lock (m_cache)
+                        {
+                            m_cache[cacheReg] = newValue;
+                        }
 
                         StatusInfo("OK");
                     }
@@ -282,7 +285,7 @@ namespace ET1120
             }
         }
 
-        bool m_stop = false;
+        volatile bool m_stop = false;
 
         public static Config Config;
 
@@ -292,7 +295,10 @@ namespace ET1120
             m_stop = true;
             if (m_thread != null)
             {
-                m_thread.Join();
+                while (!m_thread.Join(10))
+                {
+                    Application.DoEvents(); // the poll thread may be waiting in an Invoke
+                }
             }
         }
 
@@ -362,6 +368,7 @@ namespace ET1120
             catch (Exception)
             {
                 log.Error("Could not generate UI, possible corrupt ET1120.json file.");
+                StatusWarn("Could not generate UI, possible corrupt ET1120.json file.");
 
                 return;
             }
@@ -472,9 +479,12 @@ namespace ET1120
                 throw new Exception("Unknown device model");
             }
 
-            m_et1120config = (Hashtable)Procurios.Public.JSON.JsonDecode(sr.ReadToEnd());
+            using (sr)
+            {
+                m_et1120config = (Hashtable)Procurios.Public.JSON.JsonDecode(sr.ReadToEnd());
+            }
             ArrayList registers = (ArrayList)m_et1120config["Registers"];
-            IEnumerator registerEnumerator = registers.GetEnumerator();
+            IEnumerator registerEnumerator = new ArrayList(registers).GetEnumerator();
 
             int lineNo = 0;
             while (registerEnumerator.MoveNext())
@@ -539,6 +549,12 @@ namespace ET1120
                 catch (Exception ex)
                 {
                     log.Error("Error at line " + (lineNo + 1) + ": " + ex.Message);
+                    // A register that the grid has no row for leaves the list too: rows and registers keep one index
+                    if (mainDGW.Rows.Count == lineNo || mainDGW.Rows[lineNo].IsNewRow)
+                    {
+                        registers.RemoveAt(lineNo);
+                        continue;
+                    }
                 }
 
                 lineNo++;
@@ -668,7 +684,7 @@ namespace ET1120
                 if (inputType.Equals("float"))
                 {
                     float precision = (float)reg.GetFloat("Precision", 10f);
-                    float convValue2 = (float)((float)convValue / (float)precision);
+                    float convValue2 = (float)((float)(reg.ContainsKey("Signed") && (bool)reg["Signed"] == true ? (int)(Int16)convValue : convValue) / (float)precision);
                     
                     e.Value = convValue2;
                     return;
@@ -757,7 +773,10 @@ namespace ET1120
                                     if (oldValue != newValue)
                                     {
                                         hasChanged = true;
-                                        m_cache[cacheReg] = newValue;
+                                        lock (m_cache)
+                                        {
+                                            m_cache[cacheReg] = newValue;
+                                        }
                                     }
                                 }
                                 else
@@ -768,7 +787,10 @@ namespace ET1120
                                     if (oldValue != newValue)
                                     {
                                         hasChanged = true;
-                                        m_cache[cacheReg] = newValue;
+                                        lock (m_cache)
+                                        {
+                                            m_cache[cacheReg] = newValue;
+                                        }
                                     }
                                 }
 
@@ -842,7 +864,7 @@ namespace ET1120
             connectionSL.Image = Properties.Resources.disconnect;
             connectionSL.Text = Config.GetString("LDisconnected", "Disconnected");
             m_connectionWindow.ShowScanning();
-            if (!m_connectionWindow.Visible)
+            if (!m_stop && !m_connectionWindow.Visible)
             {
                 m_connectionWindow.ShowDialog(this);
             }
@@ -962,8 +984,8 @@ namespace ET1120
                                 m_master.WriteMultipleRegisters(m_addr, (UInt16)(key * m_modMultiply + (r * 10)), tmpRegs);
                             }
                             m_master.WriteMultipleCoils(m_addr, (UInt16)(key * m_modMultiply), coilsReg);
-                            m_master.Transport.WriteTimeout = txTimeout;
                         }
+                        m_master.Transport.WriteTimeout = txTimeout;
                     }
                 }
             }
@@ -981,7 +1003,11 @@ namespace ET1120
             {
                 using (StreamWriter sw = new StreamWriter(sfd.FileName))
                 {
-                    string modBusSetup = JSON.JsonEncode(m_cache);
+                    string modBusSetup;
+                    lock (m_cache)
+                    {
+                        modBusSetup = JSON.JsonEncode(m_cache);
+                    }
                     sw.Write(modBusSetup);
                 }
             }

@@ -23,7 +23,7 @@ from pymodbus.server import StartAsyncSerialServer
 BAUD_CODE_38400 = 5  # the first rate of the tool's scan order
 
 parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
-parser.add_argument("--model", choices=["ET1120", "ET1121"], default="ET1120")
+parser.add_argument("--model", default="ET1120", help="ET1120, ET1121, or the six characters of another model")
 parser.add_argument("--address", type=int, default=1, help="slave address, 1-247")
 parser.add_argument("--modules", type=int, default=1, help="number of extra modules")
 parser.add_argument("--link", default="/dev/ttyUSB0", help="where socat links the tool's end")
