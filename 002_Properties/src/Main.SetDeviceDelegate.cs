@@ -3,6 +3,6 @@ using System.IO.Ports;
 
 namespace ET1120 {
     partial class Main {
-        private delegate void SetDeviceDelegate(SerialPort port, byte a, int n, String model, String rev);
+        private delegate void SetDeviceDelegate(SerialPort port, byte addr, int nmod, String model, String rev);
     }
 }

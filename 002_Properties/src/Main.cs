@@ -112,9 +112,8 @@ namespace ET1120
                             mainDGW.CellEndEdit -= mainDGW_CellEndEdit;
                         }
 
-                        DataGridViewCell column = mainDGW.Rows[e.RowIndex].Cells[e.ColumnIndex];
                         object newValueObject = m_pushed[2];
-                        ushort newValue = 0xFFFF;
+                        ushort newValue = UInt16.MaxValue;
                         String type = reg.GetString("Type","Text").ToLowerInvariant();
                         if (type.Equals("combobox"))
                         {
@@ -130,7 +129,7 @@ namespace ET1120
                                 }
                             }
 
-                            if (newValue == 0xFFFF)
+                            if (newValue == UInt16.MaxValue)
                             {
                                 log.Error("No value");
                                 return;
@@ -145,15 +144,15 @@ namespace ET1120
                             {
                                 if (reg.ContainsKey("Signed") && (bool)reg["Signed"] == true)
                                 {
-                                    min = reg.GetInt("Min", (int)Int16.MinValue);
+                                    min = reg.GetInt("Min", Int16.MinValue);
                                     max = reg.GetInt("Max", Int16.MaxValue);
-                                    newValue = (ushort)(Int16.Parse(newValueObject.ToString()));
+                                    newValue = (ushort)Int16.Parse(newValueObject.ToString());
                                 }
                                 else
                                 {
-                                    min = reg.GetInt("Min", (int)UInt16.MinValue);
-                                    max = reg.GetInt("Max", (int)UInt16.MaxValue);
-                                    newValue = (ushort)(UInt16.Parse(newValueObject.ToString()));
+                                    min = reg.GetInt("Min", UInt16.MinValue);
+                                    max = reg.GetInt("Max", UInt16.MaxValue);
+                                    newValue = UInt16.Parse(newValueObject.ToString());
                                 }
                             }
                             else if (input.Equals("float"))
@@ -162,13 +161,13 @@ namespace ET1120
 
                                 if (reg.ContainsKey("Signed") && (bool)reg["Signed"] == true)
                                 {
-                                    min = (int)Math.Round(reg.GetFloat("Min", (Int16.MinValue / precision)) * precision);
-                                    max = (int)Math.Round(reg.GetFloat("Max", (Int16.MaxValue / precision)) * precision);
+                                    min = (int)Math.Round(reg.GetFloat("Min", Int16.MinValue / precision) * precision);
+                                    max = (int)Math.Round(reg.GetFloat("Max", Int16.MaxValue / precision) * precision);
                                     newValue = (ushort)Convert.ToInt16(Math.Round(Single.Parse(newValueObject.ToString())*precision));
                                 }
                                 else
                                 {
-                                    min = (int)Math.Round(reg.GetFloat("Min", (UInt16.MinValue)) * precision);
+                                    min = (int)Math.Round(reg.GetFloat("Min", UInt16.MinValue) * precision);
                                     max = (int)Math.Round(reg.GetFloat("Max", 6553f) * precision);
                                     newValue = Convert.ToUInt16(Math.Round(Single.Parse(newValueObject.ToString())*precision));
                                 }
@@ -201,14 +200,14 @@ namespace ET1120
 
                         // Perform value update
                         String regType = reg.GetString("RegType","Holding").ToLowerInvariant();
-                        ushort offset = (UInt16)(Int32.Parse(reg["Offset"].ToString()));
+                        ushort offset = (UInt16)Int32.Parse(reg["Offset"].ToString());
                         ushort totalOffset = (ushort)(offset + m_modMultiply * e.ColumnIndex);
                         String regHashType = "";
 
                         if (regType.Equals("holding"))
                         {
                             regHashType = "h";
-                            m_master.WriteSingleRegister(m_addr, totalOffset, (ushort)newValue);
+                            m_master.WriteSingleRegister(m_addr, totalOffset, newValue);
                         }
                         else if (regType.Equals("input"))
                         {
@@ -524,8 +523,8 @@ namespace ET1120
 
                     for (int i = 0; i < slaves + 1; i++)
                     {
-                        String typObj = reg.GetString("Type");
-                        if (typObj.Equals("Combobox", StringComparison.CurrentCultureIgnoreCase))
+                        String cellType = reg.GetString("Type");
+                        if (cellType.Equals("Combobox", StringComparison.CurrentCultureIgnoreCase))
                         {
                             DataGridViewComboBoxCell cell = new DataGridViewComboBoxCell();
                             ArrayList options = (ArrayList)reg.Get("Values");
@@ -592,7 +591,7 @@ namespace ET1120
                 return;
             }
 
-            int offset = (int)(Int32.Parse(reg["Offset"].ToString()));
+            int offset = Int32.Parse(reg["Offset"].ToString());
             Object value;
             
             if (((String)reg["RegType"]).Equals("Input", StringComparison.CurrentCultureIgnoreCase))
@@ -626,16 +625,16 @@ namespace ET1120
             }
 
             String type = reg.GetString("Type","Text").ToLowerInvariant();
-            DataGridViewCell caption = mainDGW.Rows[e.RowIndex].Cells[e.ColumnIndex];
+            DataGridViewCell styledCell = mainDGW.Rows[e.RowIndex].Cells[e.ColumnIndex];
 
             if (reg.ContainsKey("BgColor"))
             {
-                caption.Style.BackColor = Color.FromName(reg.GetString("BgColor"));
+                styledCell.Style.BackColor = Color.FromName(reg.GetString("BgColor"));
             }
 
             if (reg.ContainsKey("FgColor"))
             {
-                caption.Style.ForeColor = Color.FromName(reg.GetString("FgColor"));
+                styledCell.Style.ForeColor = Color.FromName(reg.GetString("FgColor"));
             }
 
             if (type.Equals("combobox"))
@@ -683,8 +682,8 @@ namespace ET1120
 
                 if (inputType.Equals("float"))
                 {
-                    float precision = (float)reg.GetFloat("Precision", 10f);
-                    float convValue2 = (float)((float)(reg.ContainsKey("Signed") && (bool)reg["Signed"] == true ? (int)(Int16)convValue : convValue) / (float)precision);
+                    float precision = reg.GetFloat("Precision", 10f);
+                    float convValue2 = (reg.ContainsKey("Signed") && (bool)reg["Signed"] == true ? (int)(Int16)convValue : convValue) / precision;
                     
                     e.Value = convValue2;
                     return;
@@ -915,7 +914,7 @@ namespace ET1120
 
                     // Split all values for devices
                     IDictionaryEnumerator enums = hashTable.GetEnumerator();
-                    Dictionary<UInt16, Dictionary<String, object>> temp = new Dictionary<ushort, Dictionary<String, object>>();
+                    Dictionary<UInt16, Dictionary<String, object>> values = new Dictionary<ushort, Dictionary<String, object>>();
 
                     while (enums.MoveNext())
                     {
@@ -927,9 +926,9 @@ namespace ET1120
                         Int32 offset = Int32.Parse(keys[2]);
 
                         // New device?
-                        if (!temp.ContainsKey(dev))
+                        if (!values.ContainsKey(dev))
                         {
-                            temp[dev] = new Dictionary<String, object>()
+                            values[dev] = new Dictionary<String, object>()
                             {
                                 {"h", new UInt16[40]},
                                 {"c", new Boolean[8]}
@@ -940,24 +939,24 @@ namespace ET1120
                         // holding register?
                         if (regType == "h")
                         {
-                            UInt16[] holdingRegs = (UInt16[])temp[dev]["h"];
+                            UInt16[] holdingRegs = (UInt16[])values[dev]["h"];
                             holdingRegs[offset] = Convert.ToUInt16(entry.Value);
                         }
 
                         // Coil?
                         if (regType == "c")
                         {
-                            Boolean[] coils = (Boolean[])temp[dev]["c"];
+                            Boolean[] coils = (Boolean[])values[dev]["c"];
                             coils[offset] = Convert.ToBoolean(entry.Value);
                         }
                     }
 
                     // Write to device
-                    foreach (KeyValuePair<UInt16, Dictionary<String, object>> kv in temp)
+                    foreach (KeyValuePair<UInt16, Dictionary<String, object>> kv in values)
                     {
                         UInt16 key = kv.Key;
 
-                        UInt16[] holdingRegs = (UInt16[])temp[key]["h"];
+                        UInt16[] holdingRegs = (UInt16[])values[key]["h"];
 
                         // Update some stuff
                         holdingRegs[28] = m_addr; // Set device address
@@ -971,7 +970,7 @@ namespace ET1120
                             case 38400: holdingRegs[29] = 5; break;
                         }
 
-                        Boolean[] coilsReg = (Boolean[])temp[key]["c"];
+                        Boolean[] coilsReg = (Boolean[])values[key]["c"];
 
                         Int32 txTimeout = m_master.Transport.WriteTimeout;
                         m_master.Transport.WriteTimeout = 5000;
