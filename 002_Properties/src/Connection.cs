@@ -43,23 +43,22 @@ namespace ET1120
             scanningTitleL.Text = Main.Config.GetString("LScanning", "Scanning");
             connectB.Text = Main.Config.GetString("LConnect", "Connect");
 
-            ArrayList tmp = (ArrayList)Main.Config["ScanOrder"];
-            if (tmp == null)
+            ArrayList baudRates = (ArrayList)Main.Config["ScanOrder"];
+            if (baudRates == null)
             {
-                tmp = new ArrayList();
-                tmp.Add(38400);
-                tmp.Add(9600);
-                tmp.Add(19200);
-                tmp.Add(4800);
-                tmp.Add(1200);
+                baudRates = new ArrayList();
+                baudRates.Add(38400);
+                baudRates.Add(9600);
+                baudRates.Add(19200);
+                baudRates.Add(4800);
+                baudRates.Add(1200);
             }
-            m_baudList = new object[tmp.Count];
-            IEnumerator en = tmp.GetEnumerator();
+            m_baudList = new object[baudRates.Count];
+            IEnumerator en = baudRates.GetEnumerator();
             int i = 0;
             while (en.MoveNext())
             {
-                int v = Convert.ToInt32(en.Current);
-                m_baudList[i++] = v;
+                m_baudList[i++] = Convert.ToInt32(en.Current);
             }
 
             this.Text = Main.Config.GetString("LCFormTitle", "Connection");
@@ -159,7 +158,7 @@ namespace ET1120
                 }
             }
             scanningPB.Minimum = 0;
-            scanningPB.Maximum = m_portList.Count * (m_baudList.Length) * 248;
+            scanningPB.Maximum = m_portList.Count * m_baudList.Length * 248;
 
             foreach (SerialPort p in m_portList)
             {
@@ -250,22 +249,22 @@ namespace ET1120
 
         protected String QueryModel(byte addr, ModbusSerialMaster master)
         {
-            String s = "";
+            String ident = "";
 
-            ushort[] a;
+            ushort[] id;
             try
             {
-                a = master.ReadInputRegisters(addr, (ushort)((0x0e << 8) | 0x00), 22);
+                id = master.ReadInputRegisters(addr, 0x0e00, 22);
             }
             catch (Exception)
             {
-                a = master.ReadInputRegisters(addr, (ushort)((0x03 << 8) | 0x28), 14);
+                id = master.ReadInputRegisters(addr, 0x0328, 14);
             }
             for (int i = 0; i < 3; ++i)
             {
-                s += Encoding.ASCII.GetString(BitConverter.GetBytes(IPAddress.NetworkToHostOrder((Int16)a[i])));
+                ident += Encoding.ASCII.GetString(BitConverter.GetBytes(IPAddress.NetworkToHostOrder((Int16)id[i])));
             }
-            return s;
+            return ident;
         }
 
         protected void Worker(object p)
@@ -281,7 +280,7 @@ namespace ET1120
                 {
                     foreach(int bRate in m_baudList)
                     {
-                        list.AddLast(new object[] { (object)p, bRate, j });
+                        list.AddLast(new object[] { p, bRate, j });
                     }
                 }
 
@@ -312,9 +311,9 @@ namespace ET1120
                         String model = QueryModel(addr, master);
                         if (model.Equals("ET1120") || model.Equals("ET1121"))
                         {
-                            ushort[] b = master.ReadInputRegisters(addr, 4, 1);
+                            ushort[] nmod = master.ReadInputRegisters(addr, 4, 1);
                             m_stop = true;
-                            Main.Instance.SetDevice(port, addr, b[0], model, "");
+                            Main.Instance.SetDevice(port, addr, nmod[0], model, "");
                             return;
                         }
                     }
@@ -388,9 +387,9 @@ namespace ET1120
                 String model = QueryModel((byte)addrNUD.Value, master);
                 if (model.Equals("ET1120") || model.Equals("ET1121"))
                 {
-                    ushort[] b = master.ReadInputRegisters((byte)addrNUD.Value, 4, 1);
+                    ushort[] nmod = master.ReadInputRegisters((byte)addrNUD.Value, 4, 1);
                     m_stop = true;
-                    Main.Instance.SetDevice(port, (byte)addrNUD.Value, b[0], model, "");
+                    Main.Instance.SetDevice(port, (byte)addrNUD.Value, nmod[0], model, "");
                 }
                 else
                 {
