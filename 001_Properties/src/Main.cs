@@ -37,7 +37,7 @@ namespace ET1120 {
 		}
 
 		protected delegate void DisconnectedDelegate();
-		private delegate void SetDeviceDelegate(SerialPort port, byte a, int n, string model, string rev);
+		private delegate void SetDeviceDelegate(SerialPort port, byte addr, int nmod, string model, string rev);
 		private delegate void UpdateCellHackDelegate();
 
 		/// <summary>
@@ -155,8 +155,6 @@ namespace ET1120 {
 						mainDGW.CellEndEdit -= new DataGridViewCellEventHandler(mainDGW_CellEndEdit);
 					}
 
-					DataGridViewCell cell = mainDGW.Rows[e.RowIndex].Cells[e.ColumnIndex];
-
 					object o = m_pushed[2];
 					UInt16 newValue = UInt16.MaxValue;
 					string cellType = ht.GetString("Type", "Text").ToLowerInvariant();
@@ -206,10 +204,10 @@ namespace ET1120 {
 							throw new Exception("Unknown input");
 						}
 
-						Int32 tmp = (ht.ContainsKey("Signed") && (Boolean)ht["Signed"]) ? (Int32)(Int16)newValue : (Int32)newValue;
-						if (tmp < min)
+						Int32 newVal = (ht.ContainsKey("Signed") && (Boolean)ht["Signed"]) ? (Int32)(Int16)newValue : newValue;
+						if (newVal < min)
 							throw new Exception(Config.GetString("LErrorMin", "Value below minimum"));
-						else if (tmp > max)
+						else if (newVal > max)
 							throw new Exception(Config.GetString("LErrorMax", "Value above maximum"));
 
 					} else if (cellType.Equals("checkbox")) {
@@ -232,14 +230,14 @@ namespace ET1120 {
 						throw new Exception("Cannot not write to input register");
 					} else if (regType.Equals("coil")) {
 						key = "c";
-						m_master.WriteSingleCoil(m_addr, realAddress, newValue == 0 ? false : true);
+						m_master.WriteSingleCoil(m_addr, realAddress, newValue != 0);
 					} else {
 						throw new Exception("Unknown reg type");
 					}
 
-					string key2 = e.ColumnIndex + "_" + key + "_" + offset;
+					string cacheKey = e.ColumnIndex + "_" + key + "_" + offset;
 					lock (m_cache)
-						m_cache[key2] = newValue;
+						m_cache[cacheKey] = newValue;
 
 					StatusInfo("OK");
 				} catch (Exception ex) {
@@ -740,12 +738,9 @@ namespace ET1120 {
 			else
 				return;
 
-			int extraFlag = 0;
 			if (value.ToString().ToLowerInvariant().Equals("true")) {
-				extraFlag = 1;
 				value = (UInt16)1;
 			} else if (value.ToString().ToLowerInvariant().Equals("false")) {
-				extraFlag = 2;
 				value = (UInt16)0;
 			}
 
@@ -787,8 +782,8 @@ namespace ET1120 {
 				string input = ht.GetString("Input", "Integer").ToLowerInvariant();
 				UInt16 v = UInt16.Parse(value.ToString());
 				if (input.Equals("float")) {
-					float prec = (float)(ht.GetFloat("Precision", 10f));
-					float val = (ht.ContainsKey("Signed") && (Boolean)ht["Signed"] ? (Int32)(Int16)v : (Int32)v) / prec;
+					float prec = ht.GetFloat("Precision", 10f);
+					float val = (ht.ContainsKey("Signed") && (Boolean)ht["Signed"] ? (Int32)(Int16)v : v) / prec;
 					e.Value = val;
 				} else {
 					if (ht.ContainsKey("Signed") && (Boolean)ht["Signed"])
@@ -855,32 +850,32 @@ namespace ET1120 {
 
 						object[] arr = { uh, ui, bc, bd };
 
-						for (int registers = 0; registers < 4; ++registers)
+						for (int curRegNum = 0; curRegNum < 4; ++curRegNum)
 						{
 							int max = 0;
-							foreach (Range range in m_ranges[registers])
+							foreach (Range range in m_ranges[curRegNum])
 							{
 								max += range.Len;
 							}
 							for (UInt16 j = 0; j < max; ++j)
 							{
-								int r = 0, e = 0;
-								foreach (Range range in m_ranges[registers])
+								int offset = 0, preceding = 0;
+								foreach (Range range in m_ranges[curRegNum])
 								{
-									if (j < range.Len + e)
+									if (j < range.Len + preceding)
 									{
-										r = range.Min + j - e;
+										offset = range.Min + j - preceding;
 										break;
 									}
 
-									e += range.Len;
+									preceding += range.Len;
 								}
-								string key = i + "_" + m_registers[registers] + "_" + r;
+								string key = i + "_" + m_registers[curRegNum] + "_" + offset;
 								bool change = false;
 								// Value comparison for each
-								if (registers < 2) {
+								if (curRegNum < 2) {
 									UInt16 old = Convert.ToUInt16(m_cache[key]);
-									UInt16 value = ((UInt16[])arr[registers])[j];
+									UInt16 value = ((UInt16[])arr[curRegNum])[j];
 									if (old != value)
 									{
 										change = true;
@@ -889,7 +884,7 @@ namespace ET1120 {
 									}
 								} else {
 									bool old = Convert.ToBoolean(m_cache[key]);
-									bool value = ((bool[])arr[registers])[j];
+									bool value = ((bool[])arr[curRegNum])[j];
 									if (old != value)
 									{
 										change = true;
@@ -900,12 +895,12 @@ namespace ET1120 {
 								if (change)
 								{
 									// Invalidate
-									foreach (Hashtable ht in (ArrayList)(m_et1120config)["Registers"])
+									foreach (Hashtable ht in (ArrayList)m_et1120config["Registers"])
 									{
 										// Find correct register
-										if (m_mappings.ContainsKey(m_registers[registers] + "_" + r))
+										if (m_mappings.ContainsKey(m_registers[curRegNum] + "_" + offset))
 										{
-											int number = m_mappings[m_registers[registers] + "_" + r];
+											int number = m_mappings[m_registers[curRegNum] + "_" + offset];
 											int column = i;
 											mainDGW.BeginInvoke((MethodInvoker)(() => mainDGW.InvalidateCell(mainDGW.Rows[number].Cells[column])));
 										}
@@ -979,14 +974,14 @@ namespace ET1120 {
 		}
 
 		private void importB_Click(object sender, EventArgs e) {
-			OpenFileDialog opnfd = new OpenFileDialog();
-			opnfd.Filter = Config.GetString("LFExtET1", "ET1120 Configuration files") + " (*.et1)|*.et1|" + Config.GetString("LFExtAll", "All files") + " (*.*)|*.*";
-			opnfd.AddExtension = true;
-			opnfd.DefaultExt = "et1";
-			opnfd.FilterIndex = 0;
+			OpenFileDialog ofd = new OpenFileDialog();
+			ofd.Filter = Config.GetString("LFExtET1", "ET1120 Configuration files") + " (*.et1)|*.et1|" + Config.GetString("LFExtAll", "All files") + " (*.*)|*.*";
+			ofd.AddExtension = true;
+			ofd.DefaultExt = "et1";
+			ofd.FilterIndex = 0;
 
-			if (opnfd.ShowDialog() == DialogResult.OK) {
-				using (StreamReader sr = new StreamReader(opnfd.FileName)) {
+			if (ofd.ShowDialog() == DialogResult.OK) {
+				using (StreamReader sr = new StreamReader(ofd.FileName)) {
 					Hashtable ht = (Hashtable)JSON.JsonDecode(sr.ReadToEnd());
 					IDictionaryEnumerator it = ht.GetEnumerator();
 					Dictionary<UInt16, Dictionary<string, object>> values = new Dictionary<ushort, Dictionary<string, object>>();
@@ -1021,23 +1016,23 @@ namespace ET1120 {
 					Dictionary<UInt16, Dictionary<string, object>>.Enumerator it2 = values.GetEnumerator();
 					while (it2.MoveNext()) {
 						UInt16 id = it2.Current.Key;
-						UInt16[] holdifg = (UInt16[])it2.Current.Value["h"];
-						holdifg[28] = m_addr;
+						UInt16[] holdingRegs = (UInt16[])it2.Current.Value["h"];
+						holdingRegs[28] = m_addr;
 						switch (m_port.BaudRate) {
 						case 2400:
-							holdifg[29] = 1;
+							holdingRegs[29] = 1;
 							break;
 						case 4800:
-							holdifg[29] = 2;
+							holdingRegs[29] = 2;
 							break;
 						case 9600:
-							holdifg[29] = 3;
+							holdingRegs[29] = 3;
 							break;
 						case 19200:
-							holdifg[29] = 4;
+							holdingRegs[29] = 4;
 							break;
 						case 38400:
-							holdifg[29] = 5;
+							holdingRegs[29] = 5;
 							break;
 						}
 
@@ -1055,7 +1050,7 @@ namespace ET1120 {
 
 						for (int i = 0; i < 4; ++i) {
 							UInt16[] tmp = new UInt16[10];
-							Array.Copy(holdifg, i*10, tmp, 0, 10);
+							Array.Copy(holdingRegs, i*10, tmp, 0, 10);
 							m_master.WriteMultipleRegisters(m_addr, (UInt16)(id * m_modMultiply + i*10), tmp);
 						}
 						m_master.WriteMultipleCoils(m_addr, (UInt16)(id * m_modMultiply), coil);
