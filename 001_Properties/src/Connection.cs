@@ -351,8 +351,7 @@ namespace ET1120
             IEnumerator i = baudRates.GetEnumerator();
             int p = 0;
             while (i.MoveNext()) {
-                int k = (int)Convert.ToInt32(i.Current);
-                m_baudList[p++] = k;
+                m_baudList[p++] = Convert.ToInt32(i.Current);
             }
             Text = Main.Config.GetString("LCFormTitle", "Connection");
             automaticScanL.Text = Main.Config.GetString("LCAutomaticScan", "For automatic scanning");
@@ -416,17 +415,15 @@ namespace ET1120
             {
                 List<string> allPortsTemp = new List<string>();
                 foreach (var port in allPorts) {
-                    var temp = port;
-                    if (Char.IsNumber(temp[temp.Length - 1]))
-                        allPortsTemp.Add(temp);
+                    if (Char.IsNumber(port[port.Length - 1]))
+                        allPortsTemp.Add(port);
                 }
                 allPorts = allPortsTemp.ToArray();
             }
 
             Array.Reverse(allPorts);
             m_portList = new List<SerialPort>();
-            foreach (string pName in allPorts) {
-                var name = pName;
+            foreach (string name in allPorts) {
                 try {
                     SerialPort p = new SerialPort(name, (int)m_baudList[0], Parity.None, 8, StopBits.Two);
                     p.ReadTimeout = Main.Config.GetInt("ReadTimeout", 20);
@@ -475,7 +472,6 @@ namespace ET1120
                 scanningPB.Value = m_progress;
                 if (m_tick < 3)
                     return;
-                int speed = (m_progress - m_last);
                 m_last = m_progress;
 
                 int result = m_progress / m_tick;
@@ -531,8 +527,7 @@ namespace ET1120
 
             try {
                 for (byte i = 1; i < 248; i++) {
-                    foreach (int br in m_baudList) {
-                        int baudRate = (int)br;
+                    foreach (int baudRate in m_baudList) {
                         portAll.AddLast(new Object[] { p, baudRate, i });
                     }
                 }
@@ -546,18 +541,18 @@ namespace ET1120
                     int baudRate = (int)portBaud[1];
                     byte addr = (byte)portBaud[2];
 
-                    ModbusSerialMaster m_Master = ModbusSerialMaster.CreateRtu(port);
-                    m_Master.Transport.Retries = 0;
+                    ModbusSerialMaster master = ModbusSerialMaster.CreateRtu(port);
+                    master.Transport.Retries = 0;
                     if (port.BaudRate != baudRate)
                         port.BaudRate = baudRate;
                     UpdateProgressBar();
                     try {
-                        string ident = QueryModel(addr, m_Master);
+                        string ident = QueryModel(addr, master);
 
                         if (ident.Equals("ET1120") || ident.Equals("ET1121")) {
-                            ushort[] serial = m_Master.ReadInputRegisters(addr, 0x0004, 1);
+                            ushort[] nmod = master.ReadInputRegisters(addr, 0x0004, 1);
                             m_stop = true;
-                            Main.Instance.SetDevice(sPort, addr, serial[0], ident, "");
+                            Main.Instance.SetDevice(sPort, addr, nmod[0], ident, "");
                             return;
                         }
                     }
@@ -618,12 +613,12 @@ namespace ET1120
                 port = new SerialPort((string)portlistCB.SelectedItem, (int)baudlistCB.SelectedItem, Parity.None, 8, StopBits.Two);
                 port.ReadTimeout = Main.Config.GetInt("ReadTimeout", 20);
                 port.Open();
-                ModbusSerialMaster m_Master = ModbusSerialMaster.CreateRtu(port);
-                string ident = QueryModel((byte)addrNUD.Value, m_Master);
+                ModbusSerialMaster master = ModbusSerialMaster.CreateRtu(port);
+                string ident = QueryModel((byte)addrNUD.Value, master);
                 if (ident.Equals("ET1120") || ident.Equals("ET1121")) {
-                    ushort[] serial = m_Master.ReadInputRegisters((byte)addrNUD.Value, 0x0004, 1);
+                    ushort[] nmod = master.ReadInputRegisters((byte)addrNUD.Value, 0x0004, 1);
                     m_stop = true;
-                    Main.Instance.SetDevice(port, (byte)addrNUD.Value, serial[0], ident, "");
+                    Main.Instance.SetDevice(port, (byte)addrNUD.Value, nmod[0], ident, "");
                     return;
                 }
                 throw new Exception("Unknown device model");
